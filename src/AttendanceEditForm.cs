@@ -76,7 +76,7 @@ namespace WindowsFormsApp1
             dtpDepartureTime = new DateTimePicker { Location = new Point(dtpDepartureDate.Right + 10, dtpDepartureDate.Top), Width = 120, Format = DateTimePickerFormat.Time, ShowUpDown = true, Enabled = false, Anchor = AnchorStyles.Top | AnchorStyles.Left };
             currentY = dtpDepartureDate.Bottom + 25;
 
-            Button btnSave = new Button { Text = "Сохранить", DialogResult = DialogResult.OK, Location = new Point(150, currentY), Width = 100, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            Button btnSave = new Button { Text = "Сохранить", Location = new Point(150, currentY), Width = 100, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             btnSave.Click += BtnSave_Click;
 
             Button btnCancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Location = new Point(btnSave.Left + 110, btnSave.Top), Width = 100, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
@@ -240,8 +240,8 @@ namespace WindowsFormsApp1
 
         private void BtnSave_Click(object sender, EventArgs e)
         {
-             // Save is also the AcceptButton with DialogResult.OK, so every failure path resets
-             // DialogResult to None to keep the dialog open.
+             // Save sets DialogResult to OK only once the update has touched a row; every failure
+             // path leaves it None so the dialog stays open.
              if (cmbEmployees.SelectedValue == null)
             {
                 MessageBox.Show("Необходимо выбрать сотрудника.", "Предупреждение", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -295,9 +295,10 @@ namespace WindowsFormsApp1
 
                         int result = command.ExecuteNonQuery();
                         // Zero affected rows means no record has this AttendanceID any more; a
-                        // positive count leaves DialogResult as OK so the dialog closes.
+                        // positive count sets DialogResult to OK so the dialog closes.
                         if (result > 0)
                         {
+                            DialogResult = DialogResult.OK;
                         }
                         else
                         {
