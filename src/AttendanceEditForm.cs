@@ -170,7 +170,6 @@ namespace WindowsFormsApp1
                 using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                 {
                     connection.Open();
-                    // Use ArrivalTime and DepartureTime
                     string query = "SELECT ArrivalTime, DepartureTime FROM Attendance WHERE AttendanceID = @AttendanceID";
                     using (SQLiteCommand command = new SQLiteCommand(query, connection))
                     {
@@ -276,7 +275,6 @@ namespace WindowsFormsApp1
                 using (SQLiteConnection connection = new SQLiteConnection(connectionString))
                 {
                     connection.Open();
-                    // Use ArrivalTime and DepartureTime
                     string query = @"UPDATE Attendance SET
                                 EmployeeID = @EmployeeID,
                                 ArrivalTime = @ArrivalTime,
