@@ -178,17 +178,17 @@ namespace WindowsFormsApp1
                         {
                             if (reader.Read())
                             {
-                                DateTime arrvTime;
+                                DateTime arrivalTime;
                                 // ArrivalTime is read as text and parsed with the current culture;
                                 // an unparsable value aborts the dialog instead of showing a wrong
                                 // time.
-                                if (DateTime.TryParse(reader["ArrivalTime"]?.ToString(), out arrvTime))
+                                if (DateTime.TryParse(reader["ArrivalTime"]?.ToString(), out arrivalTime))
                                 {
-                                     dtpArrivalDate.Value = arrvTime.Date;
+                                     dtpArrivalDate.Value = arrivalTime.Date;
                                      // The time picker gets the full DateTime, but only its
                                      // TimeOfDay is used when saving; the date comes from the date
                                      // picker.
-                                     dtpArrivalTime.Value = arrvTime;
+                                     dtpArrivalTime.Value = arrivalTime;
                                 }
                                 else
                                 {
@@ -199,11 +199,11 @@ namespace WindowsFormsApp1
 
                                 if (!reader.IsDBNull(reader.GetOrdinal("DepartureTime")))
                                 {
-                                    DateTime departTime;
-                                    if (DateTime.TryParse(reader["DepartureTime"]?.ToString(), out departTime))
+                                    DateTime departureTime;
+                                    if (DateTime.TryParse(reader["DepartureTime"]?.ToString(), out departureTime))
                                     {
-                                        dtpDepartureDate.Value = departTime.Date;
-                                        dtpDepartureTime.Value = departTime;
+                                        dtpDepartureDate.Value = departureTime.Date;
+                                        dtpDepartureTime.Value = departureTime;
                                         chkHasDeparture.Checked = true;
                                     }
                                      else
@@ -255,15 +255,15 @@ namespace WindowsFormsApp1
 
                 // Date and time come from separate pickers and are recombined, e.g. date
                 // 2024-03-05 plus time 09:30:00 gives 2024-03-05 09:30:00.
-                DateTime arrTime = dtpArrivalDate.Value.Date.Add(dtpArrivalTime.Value.TimeOfDay);
-                DateTime? departTime = null;
+                DateTime arrivalTime = dtpArrivalDate.Value.Date.Add(dtpArrivalTime.Value.TimeOfDay);
+                DateTime? departureTime = null;
 
                 if (chkHasDeparture.Checked)
                 {
-                    departTime = dtpDepartureDate.Value.Date.Add(dtpDepartureTime.Value.TimeOfDay);
+                    departureTime = dtpDepartureDate.Value.Date.Add(dtpDepartureTime.Value.TimeOfDay);
                     // Equal arrival and departure are allowed; only a departure strictly earlier
                     // is rejected.
-                    if (departTime.Value < arrTime)
+                    if (departureTime.Value < arrivalTime)
                     {
                         MessageBox.Show("Время убытия не может быть раньше времени прибытия.", "Ошибка валидации", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         DialogResult = DialogResult.None;
@@ -285,10 +285,10 @@ namespace WindowsFormsApp1
                         command.Parameters.AddWithValue("@EmployeeID", selectedEmployeeId);
                         // Times are stored as invariant "yyyy-MM-dd HH:mm:ss" text so they sort
                         // and compare correctly as strings in SQLite.
-                        command.Parameters.AddWithValue("@ArrivalTime", arrTime.ToString("yyyy-MM-dd HH:mm:ss"));
+                        command.Parameters.AddWithValue("@ArrivalTime", arrivalTime.ToString("yyyy-MM-dd HH:mm:ss"));
                         // The conditional must yield object so that DBNull can share a type with
                         // the string; a missing departure is stored as NULL.
-                        command.Parameters.AddWithValue("@DepartureTime", departTime.HasValue ? departTime.Value.ToString("yyyy-MM-dd HH:mm:ss") : (object)DBNull.Value);
+                        command.Parameters.AddWithValue("@DepartureTime", departureTime.HasValue ? departureTime.Value.ToString("yyyy-MM-dd HH:mm:ss") : (object)DBNull.Value);
                         command.Parameters.AddWithValue("@AttendanceID", attendanceId);
 
                         int result = command.ExecuteNonQuery();
