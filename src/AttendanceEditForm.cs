@@ -76,7 +76,7 @@ namespace WindowsFormsApp1
             dtpDepartureTime = new DateTimePicker { Location = new Point(dtpDepartureDate.Right + 10, dtpDepartureDate.Top), Width = 120, Format = DateTimePickerFormat.Time, ShowUpDown = true, Enabled = false, Anchor = AnchorStyles.Top | AnchorStyles.Left };
             currentY = dtpDepartureDate.Bottom + 25;
 
-            Button btnSave = new Button { Text = "Сохранить", Location = new Point(150, currentY), Width = 100, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            Button btnSave = new Button { Text = "Сохранить", Location = new Point(controlX, currentY), Width = 100, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             btnSave.Click += BtnSave_Click;
 
             Button btnCancel = new Button { Text = "Отмена", DialogResult = DialogResult.Cancel, Location = new Point(btnSave.Left + 110, btnSave.Top), Width = 100, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
