@@ -19,8 +19,10 @@ namespace WindowsFormsApp1
                 return;
             }
 
-            AttendanceEditForm form = new AttendanceEditForm("Data Source=" + args[0], int.Parse(args[1]), int.Parse(args[2]));
-            Console.WriteLine(form.ShowDialog());
+            using (AttendanceEditForm form = new AttendanceEditForm("Data Source=" + args[0], int.Parse(args[1]), int.Parse(args[2])))
+            {
+                Console.WriteLine(form.ShowDialog());
+            }
         }
     }
 }
